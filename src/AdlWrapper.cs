@@ -157,7 +157,7 @@ namespace Torritix.TechHub.Plugins
             IntPtr displaysBuffer = IntPtr.Zero;
             try
             {
-                const int IOADAPTER_INDEX_ALL = 0;
+                const int IOADAPTER_INDEX_ALL = -1;
                 const int IODISPLAYFORCEDETECT_TRUE = 1;
                 var result = AmdDisplayLibrary.AdlDelegator.ADL2_Display_DisplayInfo_Get(
                     _adl2Context, 
@@ -210,13 +210,13 @@ namespace Torritix.TechHub.Plugins
                         $" DisplayInfoValue = 0x{displayInfo.DisplayInfoValue:X}");
                     // Counts a display only when 0x00010000 is set in both DisplayInfoMask and
                     // DisplayInfoValue. The mask says the bit is valid and the value says it is
-                    // on. For example, mask 0x10000 with value 0 gives 0, so the adapter is
-                    // reported as discrete.
-                    if ((displayInfo.DisplayInfoMask & displayInfo.DisplayInfoValue & 0x00010000) == 0)
+                    // on. For example, mask 0x10000 with value 0 gives 0, so the display does
+                    // not count.
+                    if ((displayInfo.DisplayInfoMask & displayInfo.DisplayInfoValue & 0x00010000) != 0)
                     {
                         _log.Trace($"MannerSupportedNStretch1Gpu is specified. It's a discrete gpu.");
-                        // The first display without the bit decides the answer. True is returned
-                        // only when every entry read has the bit set.
+                        // The first display with the bit decides the answer. True is returned
+                        // only when no entry read has the bit set.
                         return false;
                     }
                 }
@@ -261,9 +261,9 @@ namespace Torritix.TechHub.Plugins
                     out var enabled,
                     out var overdriveVersion);
                 _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL_Overdrive_Caps)} returns {result}, {nameof(supported)}: {supported}, {nameof(enabled)}: {enabled}, {nameof(overdriveVersion)}: {overdriveVersion}");
-                // Overdrive version 8 or higher is taken as OverdriveN support. Only adapter 0 is
+                // Overdrive version 7 or higher is taken as OverdriveN support. Only adapter 0 is
                 // queried.
-                return overdriveVersion >= 8;
+                return overdriveVersion >= 7;
             }
             catch (Exception e)
             {
