@@ -2,8 +2,9 @@
  * Stand-in for AMD's driver library (atiadlxx.dll, ADL) and the card it reads, for machines with
  * neither. It exports the ADL functions that src/AdlWrapper.cs calls, with ADL's C signatures,
  * structs and return codes, and answers them from a simulated device: a plain text file named by
- * the environment variable ADL_DEVICE, read at each ADL_Main_Control_Create and
- * ADL2_Main_Control_Create. Without ADL_DEVICE, or with a file it cannot read or parse, they fail.
+ * the environment variable ADL_DEVICE, read at each ADL_Main_Control_Create (and at
+ * ADL2_Main_Control_Create when no ADL session is open). Without ADL_DEVICE, or with a file it
+ * cannot read or parse, they fail.
  *
  * The file: one "key values" line each; a line starting with # is a comment. Numbers are decimal
  * or 0x hex; <text> is the rest of the line. An "adapter" line starts an adapter and the adapter
@@ -188,7 +189,7 @@ int ADL_Main_Control_Create(ADL_MAIN_MALLOC_CALLBACK callback, int enumConnected
 int ADL2_Main_Control_Create(ADL_MAIN_MALLOC_CALLBACK callback, int enumConnectedAdapters, void **context)
 {
     if (!callback || !context) return ADL_ERR_NULL_POINTER;
-    if (!load()) return ADL_ERR;
+    if (!created && !load()) return ADL_ERR;
     allocate = callback;
     /* The caller owns the context: it is allocated through its callback and destroy leaves it. */
     *context = context2 = callback(sizeof(int));
@@ -248,14 +249,16 @@ int ADL_Adapter_Active_Get(int adapterIndex, int *status)
 /* Adapter index -1 asks for the displays of all adapters. */
 int ADL2_Display_DisplayInfo_Get(void *context, int adapterIndex, int *numDisplays, ADLDisplayInfo **info, int forceDetect)
 {
+    ADLDisplayInfo found[MAX_DISPLAYS];
     int i, count = 0;
     if (!context || context != context2) return ADL_ERR_NOT_INIT;
     if (!numDisplays || !info) return ADL_ERR_NULL_POINTER;
     if (adapterIndex < -1 || adapterIndex >= device.adapterCount) return ADL_ERR_INVALID_ADL_IDX;
-    for (i = 0; i < device.displayCount; i++) count += adapterIndex == -1 || device.displayAdapter[i] == adapterIndex;
+    for (i = 0; i < device.displayCount; i++)
+        if (adapterIndex == -1 || device.displayAdapter[i] == adapterIndex) found[count++] = device.displays[i];
     *info = count ? allocate(count * (int)sizeof(ADLDisplayInfo)) : NULL;
-    for (i = 0, *numDisplays = 0; i < device.displayCount; i++)
-        if (adapterIndex == -1 || device.displayAdapter[i] == adapterIndex) (*info)[(*numDisplays)++] = device.displays[i];
+    if (count) memcpy(*info, found, count * sizeof(ADLDisplayInfo));
+    *numDisplays = count;
     return ADL_OK;
 }
 
