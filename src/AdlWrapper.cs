@@ -66,10 +66,9 @@ namespace Torritix.TechHub.Plugins
                 result = AmdDisplayLibrary.AdlDelegator.ADL2_Main_Control_Create(_memoryAllocate, 1, out _adl2Context);
                 _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL2_Main_Control_Create)} returns {result}");
                 // This must run after ADL_Main_Control_Create because it queries the library
-                // through ADL_Overdrive_Caps. Its result decides whether ReleaseAdl calls
-                // ADL2_Main_Control_Destroy.
+                // through ADL_Overdrive_Caps.
                 _overdriveNSupported = IsOverdriveNSupported();
-                _isAd2Created = true;
+                _isAd2Created = AmdDisplayLibrary.AdlDelegator.IsSucceeded(result);
             }
             catch (Exception e)
             {
@@ -90,15 +89,9 @@ namespace Torritix.TechHub.Plugins
                 }
                 if (_isAd2Created)
                 {
-                    if (_overdriveNSupported)
-                    {
-                        var result = AmdDisplayLibrary.AdlDelegator.ADL2_Main_Control_Destroy(_adl2Context);
-                        _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL2_Main_Control_Destroy)} returns {result}");
-                    }
-                    if (_adl2Context != IntPtr.Zero)
-                    {
-                        Marshal.FreeCoTaskMem(_adl2Context);
-                    }
+                    // The library owns the context and frees it here.
+                    var result = AmdDisplayLibrary.AdlDelegator.ADL2_Main_Control_Destroy(_adl2Context);
+                    _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL2_Main_Control_Destroy)} returns {result}");
                 }
             }
             catch (Exception e)
@@ -217,6 +210,7 @@ namespace Torritix.TechHub.Plugins
                         _log.Trace($"MannerSupportedNStretch1Gpu is specified. It's a discrete gpu.");
                         // The first display with the bit decides the answer. True is returned
                         // only when no entry read has the bit set.
+                        Marshal.FreeCoTaskMem(displaysBuffer);
                         return false;
                     }
                 }
@@ -225,10 +219,12 @@ namespace Torritix.TechHub.Plugins
                     // Any failure while reading an entry is treated as a discrete GPU rather than
                     // an APU.
                     _log.Trace("Cannot retrieve display info. Assume it is a discrete gpu. Exception: " + e.Message);
+                    Marshal.FreeCoTaskMem(displaysBuffer);
                     return false;
                 }
             }
             _log.Trace($"MannerSupportedNStretch1Gpu is not specified on any DisplayInfo. It's a apu.");
+            Marshal.FreeCoTaskMem(displaysBuffer);
             return true;
         }
 

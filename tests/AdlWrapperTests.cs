@@ -31,7 +31,7 @@ namespace Torritix.TechHub.Plugins.Tests
         [Fact]
         public void Session_IsInitializedWithADevice_AndDisposeReleasesIt()
         {
-            var adl = Open("driver 1.0");
+            var adl = Open("driver 1.0\nadapter A\noverdrive 1 1 7");
             Assert.True(adl.IsInitialized);
             adl.Dispose();
             Assert.Null(adl.GetDriverVersion());

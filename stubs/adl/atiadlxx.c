@@ -191,8 +191,8 @@ int ADL2_Main_Control_Create(ADL_MAIN_MALLOC_CALLBACK callback, int enumConnecte
     if (!callback || !context) return ADL_ERR_NULL_POINTER;
     if (!created && !load()) return ADL_ERR;
     allocate = callback;
-    /* The caller owns the context: it is allocated through its callback and destroy leaves it. */
-    *context = context2 = callback(sizeof(int));
+    /* The library owns the context, as ADL does: it allocates it here and destroy frees it. */
+    *context = context2 = malloc(sizeof(int));
     return ADL_OK;
 }
 
@@ -206,6 +206,7 @@ int ADL_Main_Control_Destroy(void)
 int ADL2_Main_Control_Destroy(void *context)
 {
     if (!context || context != context2) return ADL_ERR_NOT_INIT;
+    free(context2);
     context2 = NULL;
     return ADL_OK;
 }
