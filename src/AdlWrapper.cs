@@ -109,12 +109,12 @@ namespace Torritix.TechHub.Plugins
             try
             {
                 var result = AmdDisplayLibrary.AdlDelegator.ADL_Graphics_Versions_Get(
-                        out var adLVersions
+                        out var adlVersions
                     );
-                _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL_Graphics_Versions_Get)} returns {result}, {nameof(AmdDisplayLibrary.ADLVersionsInfo.DriverVersion)}: {adLVersions.DriverVersion}");
+                _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL_Graphics_Versions_Get)} returns {result}, {nameof(AmdDisplayLibrary.ADLVersionsInfo.DriverVersion)}: {adlVersions.DriverVersion}");
                 if (AmdDisplayLibrary.AdlDelegator.IsSucceeded(result))
                 {
-                    driverVersion = adLVersions.DriverVersion;
+                    driverVersion = adlVersions.DriverVersion;
                 }
             }
             catch (Exception e)
@@ -276,11 +276,11 @@ namespace Torritix.TechHub.Plugins
             string? biosLabel = null;
             try
             {
-                AmdDisplayLibrary.ADLBiosInfo adLBiosInfo = new AmdDisplayLibrary.ADLBiosInfo();
+                AmdDisplayLibrary.ADLBiosInfo adlBiosInfo = new AmdDisplayLibrary.ADLBiosInfo();
                 if (AmdDisplayLibrary.AdlDelegator.IsSucceeded(
-                    AmdDisplayLibrary.AdlDelegator.ADL_Adapter_VideoBiosInfo_Get(adapterIndex, ref adLBiosInfo)))
+                    AmdDisplayLibrary.AdlDelegator.ADL_Adapter_VideoBiosInfo_Get(adapterIndex, ref adlBiosInfo)))
                 {
-                    biosLabel = adLBiosInfo.Version;
+                    biosLabel = adlBiosInfo.Version;
                 }
             }
             catch (Exception e)
@@ -296,14 +296,14 @@ namespace Torritix.TechHub.Plugins
             try
             {
                 // Size is filled with the marshalled struct size before the call.
-                AmdDisplayLibrary.ADLTemperature adLTemp = new() { Size = Marshal.SizeOf(typeof(AmdDisplayLibrary.ADLTemperature)) };
+                AmdDisplayLibrary.ADLTemperature adlTemperature = new() { Size = Marshal.SizeOf(typeof(AmdDisplayLibrary.ADLTemperature)) };
                 _log.Trace($"sizeof({nameof(AmdDisplayLibrary.ADLTemperature)}): {Marshal.SizeOf(typeof(AmdDisplayLibrary.ADLTemperature))}");
-                var result = AmdDisplayLibrary.AdlDelegator.ADL_Overdrive5_Temperature_Get(adapterIndex, 0, ref adLTemp);
-                _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL_Overdrive5_Temperature_Get)} returns {result}, temperature: {adLTemp.Temperature}");
+                var result = AmdDisplayLibrary.AdlDelegator.ADL_Overdrive5_Temperature_Get(adapterIndex, 0, ref adlTemperature);
+                _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL_Overdrive5_Temperature_Get)} returns {result}, temperature: {adlTemperature.Temperature}");
                 if (AmdDisplayLibrary.AdlDelegator.IsSucceeded(result))
                 {
                     // The library reports thousandths of a degree, so 45000 becomes 45.0.
-                    tVal = adLTemp.Temperature * 0.001f;
+                    tVal = adlTemperature.Temperature * 0.001f;
                 }
             }
             catch (Exception e)
@@ -371,17 +371,17 @@ namespace Torritix.TechHub.Plugins
             ulong? fbInMB = null;
             try
             {
-                AmdDisplayLibrary.ADLMemoryInfo adLMemoryInfo = new();
-                var result = AmdDisplayLibrary.AdlDelegator.ADL_Adapter_MemoryInfo_Get(adapterIndex, ref adLMemoryInfo);
+                AmdDisplayLibrary.ADLMemoryInfo adlMemoryInfo = new();
+                var result = AmdDisplayLibrary.AdlDelegator.ADL_Adapter_MemoryInfo_Get(adapterIndex, ref adlMemoryInfo);
                 _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL_Adapter_MemoryInfo_Get)} returns {result}");
-                _log.Trace($"{nameof(adLMemoryInfo.MemorySize)}: {adLMemoryInfo.MemorySize}");
-                _log.Trace($"{nameof(adLMemoryInfo.MemoryBandwidth)}: {adLMemoryInfo.MemoryBandwidth}");
-                _log.Trace($"{nameof(adLMemoryInfo.MemoryType)}: {adLMemoryInfo.MemoryType}");
+                _log.Trace($"{nameof(adlMemoryInfo.MemorySize)}: {adlMemoryInfo.MemorySize}");
+                _log.Trace($"{nameof(adlMemoryInfo.MemoryBandwidth)}: {adlMemoryInfo.MemoryBandwidth}");
+                _log.Trace($"{nameof(adlMemoryInfo.MemoryType)}: {adlMemoryInfo.MemoryType}");
                 if (AmdDisplayLibrary.AdlDelegator.IsSucceeded(result))
                 {
                     // The cast to ulong happens before dividing. Integer division truncates, so
                     // 4294967296 bytes gives 4096 and 1.5 MiB gives 1.
-                    fbInMB = (ulong)adLMemoryInfo.MemorySize / (1024 * 1024);
+                    fbInMB = (ulong)adlMemoryInfo.MemorySize / (1024 * 1024);
                 }
             }
             catch (Exception e)
