@@ -352,7 +352,7 @@ namespace Torritix.TechHub.Plugins
                     // 0..MaxRPM and then scaled. For example, with MaxRPM 3000, 1500 gives 50,
                     // 3600 gives 100 and -5 gives 0.
                     fanSpeedPct = fanSpeed.SpeedType == ADL_DL_FANCTRL_SPEED_TYPE_PERCENT
-                        ? fanSpeed.FanSpeed * 1f
+                        ? fanSpeed.FanSpeed
                         : (fanSpeed.FanSpeed > fanSpeedInfo.MaxRPM ? fanSpeedInfo.MaxRPM : fanSpeed.FanSpeed < 0 ? 0 : fanSpeed.FanSpeed) * 100.0f / fanSpeedInfo.MaxRPM;
                 }
             }
