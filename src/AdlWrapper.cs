@@ -13,7 +13,6 @@ namespace Torritix.TechHub.Plugins
     public class AdlWrapper : DebugExProperty, IDisposable
     {
         private readonly IDtpLog _log;
-        private bool _overdriveNSupported;
 
         /// <summary>
         /// Static, so every instance shares one validator.
@@ -65,9 +64,6 @@ namespace Torritix.TechHub.Plugins
                 }
                 result = AmdDisplayLibrary.AdlDelegator.ADL2_Main_Control_Create(_memoryAllocate, 1, out _adl2Context);
                 _log.Trace($"{nameof(AmdDisplayLibrary.AdlDelegator.ADL2_Main_Control_Create)} returns {result}");
-                // This must run after ADL_Main_Control_Create because it queries the library
-                // through ADL_Overdrive_Caps.
-                _overdriveNSupported = IsOverdriveNSupported();
                 _isAd2Created = AmdDisplayLibrary.AdlDelegator.IsSucceeded(result);
             }
             catch (Exception e)
